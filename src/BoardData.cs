@@ -165,7 +165,7 @@ public class BoardData
 	public Piece CreatePieceIfNotExist(int id, int piece)
 	{
 		Piece.PieceType type = Piece.FromEngineType(piece);
-		if (type == Piece.PieceType.EMPTY)
+		if (type == Piece.PieceType.None)
 		{
 			return null;
 		}

@@ -127,6 +127,7 @@ public class ChatDialog : MonoBehaviour
 
     void ClearPendingMessage(string id)
     {
+        NetworkService.GetInstance().PendingMessage.Remove(id);
     }
 
     public void LoadHistory()

@@ -149,7 +149,7 @@ public class InfomationDialog : MonoBehaviour {
 		HideExe(true);
 	}
 	
-	public void HideExe(bool executeOnHide)
+	public void HideExe(bool executeOnHide = false)
 	{
 		if(gameObject.activeInHierarchy)
 		{

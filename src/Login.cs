@@ -55,6 +55,7 @@ public class Login: MonoBehaviour
 		Screen.sleepTimeout = SleepTimeout.NeverSleep;
 		PlayFabSettings.GlobalErrorHandler = OnPlayFabError;
 		Setting.LoadSetting ();
+		LoadSetting ();
 		AudioListener.pause = !Setting.Sound;
 		AudioListener.volume = Setting.Sound ? 1 : 0;
 
@@ -96,7 +97,7 @@ public class Login: MonoBehaviour
 			}, false);				
 			InfoDialog.AddButton (Localization.Get ("no"), () => {
 				
-				NetworkService.GetInstance ().RefuseMatchInvitation (sender);
+				NetworkService.GetInstance ().RefuseMatchInvitation (sender, null);
 				InfoDialog.HideExe();
 			}, true);				
 			InfoDialog.Show();			
@@ -850,6 +851,8 @@ public class Login: MonoBehaviour
 			OnlineOnOff.SetOffline ();
 			InputEater.SetActive (false);
 			
+			Setting.Password = password;
+			Setting.UseFbAccount = false;
 			PlayFabClientAPI.RegisterPlayFabUser (new RegisterPlayFabUserRequest () {
 				Username = username,
 				Password = password,

@@ -338,7 +338,7 @@ public class NetworkService
         // only arrives through the callback.
         ThreadPool.QueueUserWorkItem(o =>
         {
-            pomelo.initClient(HOST, PORT, () =>
+            pomelo.initClient(Environment.GetEnvironmentVariable("POMELO_HOST") ?? HOST, PORT, () =>
             {
                 JSONNode msg = empty;
 

@@ -8,12 +8,14 @@ public class PendingChatItem : MonoBehaviour {
   public UIButton Button;
 
   /// <summary>
-  /// Only the lobby entry "*" sets the label here; any other name leaves UsernameLb unchanged.
+  /// The lobby entry "*" shows the localized lobby name; any other name is shown as it is.
   /// </summary>
   public void SetName(string name) {
     Username = name;
     if (name == "*") {
       UsernameLb.text = Localization.Get("lobby");
+    } else {
+      UsernameLb.text = name;
     }
   }
 
@@ -22,6 +24,6 @@ public class PendingChatItem : MonoBehaviour {
   }
 
   public void SetOnclick(EventDelegate.Callback onClick) {
-		EventDelegate.Add(Button.onClick, onClick);
+		EventDelegate.Set(Button.onClick, onClick);
 	}
 }

@@ -74,6 +74,8 @@ public class PendingMessageList : MonoBehaviour {
 	private void RemoveChatPendingItem(GameObject go)
 	{
 		go.SetActive(false);
+		createdItems.Remove(go);
+		createdItems.Add(go);
 		PendingMsgGrid.Reposition ();
 		PendingMsgScrollView.ResetPosition ();
 	}
@@ -101,6 +103,8 @@ public class PendingMessageList : MonoBehaviour {
 		pt.SetMessage(message);
 		// The lambda captures this call's username, so each row opens its own sender's chat.
 		pt.SetOnclick(()=>{
+			if (!this.ChatDialog.gameObject.activeSelf)
+				RemoveChatPendingItem(go);
 			this.OpenChatDialog(username);
 		});
 	}

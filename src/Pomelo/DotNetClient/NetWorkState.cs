@@ -1,0 +1,14 @@
+// Replacement for the Pomelo .NET client: connection states reported through
+// PomeloClient.NetWorkStateChangedEvent.
+namespace Pomelo.DotNetClient
+{
+    public enum NetWorkState
+    {
+        CLOSED,
+        CONNECTING,
+        CONNECTED,
+        DISCONNECTED,
+        TIMEOUT,
+        ERROR
+    }
+}

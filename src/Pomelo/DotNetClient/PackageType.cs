@@ -1,0 +1,12 @@
+// Replacement for the Pomelo .NET client: the package kinds of the wire format.
+namespace Pomelo.DotNetClient
+{
+    public enum PackageType
+    {
+        HANDSHAKE = 1,
+        HANDSHAKE_ACK = 2,
+        HEARTBEAT = 3,
+        DATA = 4,
+        KICK = 5
+    }
+}
