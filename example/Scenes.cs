@@ -503,7 +503,7 @@ namespace Example
             over.DrawSound = overGo.AddComponent<AudioSource>();
             over.LoseSound = overGo.AddComponent<AudioSource>();
             over.OkBtn = Button("OkBtn", overGo, over.CloseDialog).gameObject;
-            over.RematchBtn = Button("RematchBtn", overGo, container.ReMatch).gameObject;
+            over.RematchBtn = Button("RematchBtn", overGo, board.ReMatch).gameObject;
         }
 
         // ---- parts used by both scenes ----
