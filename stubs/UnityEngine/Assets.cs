@@ -275,11 +275,12 @@ namespace UnityEngine
 
         public static void Save()
         {
+            Dictionary<string, object> saved = Values();
             using (FileStream file = File.Create(FileName))
             using (Utf8JsonWriter w = new Utf8JsonWriter(file, new JsonWriterOptions { Indented = true }))
             {
                 w.WriteStartObject();
-                foreach (KeyValuePair<string, object> kv in Values())
+                foreach (KeyValuePair<string, object> kv in saved)
                 {
                     if (kv.Value is int i)
                     {
