@@ -1,4 +1,4 @@
-// Replacement for the Pomelo .NET client: the message kinds of a data package.
+// Pomelo client: the message kinds of a data package.
 namespace Pomelo.DotNetClient
 {
     public enum MessageType

@@ -1,4 +1,4 @@
-// Replacement for the Pomelo .NET client: connection states reported through
+// Pomelo client: connection states reported through
 // PomeloClient.NetWorkStateChangedEvent.
 namespace Pomelo.DotNetClient
 {

@@ -1,4 +1,4 @@
-// Replacement for the Pomelo .NET client: the package kinds of the wire format.
+// Pomelo client: the package kinds of the wire format.
 namespace Pomelo.DotNetClient
 {
     public enum PackageType

@@ -1,4 +1,4 @@
-// Replacement for the Pomelo .NET client: one TCP connection to the game server. A background
+// Pomelo client: one TCP connection to the game server. A background
 // thread receives; every callback, push and state change is queued and run by Update() on the
 // caller's thread.
 using System;
