@@ -72,15 +72,9 @@ namespace Example
             {
                 return;
             }
-            Piece[] pieces = board.GetBoardData().GetBoardPieces();
             for (int y = 9; y >= 0; y--)
             {
-                StringBuilder row = new StringBuilder(y + " ");
-                for (int x = 0; x < 9; x++)
-                {
-                    row.Append(Letter(pieces[y * 9 + x]));
-                }
-                output.WriteLine(row.ToString());
+                output.WriteLine(y + " " + Rank(board, y));
             }
             output.WriteLine("  012345678");
             List<string> turned = new List<string>();
@@ -100,6 +94,18 @@ namespace Example
             {
                 output.WriteLine("Turned: " + string.Join(", ", turned));
             }
+        }
+
+        // Rank y (0 is red's back rank) of the board in FEN letters, '.' an empty point.
+        public static string Rank(Board board, int y)
+        {
+            Piece[] pieces = board.GetBoardData().GetBoardPieces();
+            StringBuilder row = new StringBuilder();
+            for (int x = 0; x < 9; x++)
+            {
+                row.Append(Letter(pieces[y * 9 + x]));
+            }
+            return row.ToString();
         }
 
         private static char Letter(Piece piece)

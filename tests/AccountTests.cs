@@ -38,13 +38,7 @@ namespace Tests
         /// <summary>Ends the session as a restart does and starts the game again in the same folder.</summary>
         private void Restart()
         {
-            Host.Reset();
-            Server.Stop();
-            Loop.Until(() =>
-            {
-                Net.Update();
-                return !Net.HasPomelo() && !Net.IsConnectedToConnector();
-            }, 5);
+            StopServer();
             Server.Start();
             Start();
         }

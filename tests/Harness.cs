@@ -64,16 +64,11 @@ namespace Tests
         /// <summary>The board as `show` prints it: ten rows, y = 9 first, FEN letters, '.' empty.</summary>
         protected static string BoardRows()
         {
-            Piece[] pieces = Scenes.Find<Board>().GetBoardData().GetBoardPieces();
+            Board board = Scenes.Find<Board>();
             StringBuilder sb = new StringBuilder();
             for (int y = 9; y >= 0; y--)
             {
-                for (int x = 0; x < 9; x++)
-                {
-                    Piece p = pieces[y * 9 + x];
-                    sb.Append(p == null ? '.' : Letter(p.GetPieceType()));
-                }
-                sb.Append('\n');
+                sb.Append(View.Rank(board, y)).Append('\n');
             }
             return sb.ToString();
         }
@@ -82,13 +77,6 @@ namespace Tests
         protected static char At(int x, int y)
         {
             return BoardRows()[(9 - y) * 10 + x];
-        }
-
-        private static char Letter(Piece.PieceType t)
-        {
-            string s = t.ToString();
-            char c = s.EndsWith("Knight") ? 'n' : char.ToLowerInvariant(s[s.StartsWith("Red") ? 3 : 5]);
-            return s.StartsWith("Red") ? char.ToUpperInvariant(c) : c;
         }
 
         /// <summary>The open information dialog's content, or null when none is shown.</summary>
@@ -171,7 +159,11 @@ namespace Tests
             }, seconds);
         }
 
-        public override void Dispose()
+        /// <summary>
+        /// Ends the scene and stops the server stand-in, then lets the game's NetworkService take
+        /// the disconnect in (its flags reset).
+        /// </summary>
+        protected void StopServer()
         {
             Host.Reset();
             Server.Stop();
@@ -180,6 +172,11 @@ namespace Tests
                 Net.Update();
                 return !Net.HasPomelo() && !Net.IsConnectedToConnector();
             }, 5);
+        }
+
+        public override void Dispose()
+        {
+            StopServer();
             base.Dispose();
         }
     }
