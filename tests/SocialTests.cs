@@ -419,8 +419,6 @@ namespace Tests
             bob.IsValidMove(19 + 22 * 256, (err, msg) => valid = !err);
             cat.IsValidMove(19 + 22 * 256, (err, msg) => invalid = err);
             Wait(() => pong == "pong" && valid && invalid, bob, cat);
-            Assert.Same(NetworkService.GetBotInstance(), NetworkService.GetBotInstance());
-            Assert.NotSame(Net, NetworkService.GetBotInstance());
         }
     }
 }

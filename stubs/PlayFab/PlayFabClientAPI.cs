@@ -141,9 +141,7 @@ namespace PlayFab
                     Account a = accounts.Find(x => x.PlayFabId == f.PlayFabId);
                     friends.Add(new FriendInfo
                     {
-                        FriendPlayFabId = f.PlayFabId,
                         Username = a == null ? null : a.Username,
-                        TitleDisplayName = a == null ? null : a.DisplayName,
                         Tags = new List<string>(f.Tags)
                     });
                 }
@@ -294,7 +292,7 @@ namespace PlayFab
             }
             catch (Failure f)
             {
-                PlayFabError error = new PlayFabError { Error = f.Code, ErrorMessage = f.Message };
+                PlayFabError error = new PlayFabError { Error = f.Code };
                 if (errorCallback != null)
                 {
                     errorCallback(error);

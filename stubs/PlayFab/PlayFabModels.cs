@@ -19,7 +19,6 @@ namespace PlayFab
     public class PlayFabError
     {
         public PlayFabErrorCode Error { get; set; }
-        public string ErrorMessage { get; set; }
     }
 
     public static class PlayFabSettings
@@ -114,9 +113,7 @@ namespace PlayFab.ClientModels
 
     public class FriendInfo
     {
-        public string FriendPlayFabId { get; set; }
         public string Username { get; set; }
-        public string TitleDisplayName { get; set; }
         public List<string> Tags { get; set; }
     }
 

@@ -63,7 +63,6 @@ namespace SimpleJSON
         public virtual JSONNode this[int index]
         {
             get { return JSONData.Missing; }
-            set { throw new InvalidOperationException("Not a JSON array"); }
         }
 
         public virtual int Count
@@ -293,7 +292,6 @@ namespace SimpleJSON
         public override JSONNode this[int index]
         {
             get { return index >= 0 && index < items.Count ? items[index] : JSONData.Missing; }
-            set { items[index] = ReferenceEquals(value, null) ? new JSONData(null, JSONData.Kind.Null) : value; }
         }
 
         public override int Count

@@ -115,18 +115,5 @@ namespace UnityEngine
                 }
             }
         }
-
-        // The first active scene object with that name.
-        public static GameObject Find(string name)
-        {
-            foreach (GameObject go in Host.objects)
-            {
-                if (go.name == name && go.activeInHierarchy)
-                {
-                    return go;
-                }
-            }
-            return null;
-        }
     }
 }

@@ -71,11 +71,6 @@ namespace UnityEngine
             return name + " (" + GetType().Name + ")";
         }
 
-        public static Object Instantiate(Object original)
-        {
-            return Host.Instantiate(original, null);
-        }
-
         public static Object Instantiate(Object original, Transform parent)
         {
             return Host.Instantiate(original, parent);

@@ -10,10 +10,7 @@ namespace haxe.lang
     {
         public GenericInterfaceAttribute(Type generic)
         {
-            Generic = generic;
         }
-
-        public Type Generic { get; private set; }
     }
 
     public interface IHxObject
