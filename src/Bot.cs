@@ -541,6 +541,12 @@ public class Bot : IEngineCallBack
 
         ns.OnClaim = delegate (string uid, int type)
         {
+            // This player's own claim comes back through the same event and is ignored.
+            if (ns.Username.Equals(uid))
+            {
+                return;
+            }
+
             log(uid + " claim " + type);
             int cm = matchId;
             tasks.Add(new Task(delegate ()

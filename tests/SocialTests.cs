@@ -117,6 +117,8 @@ namespace Tests
             Do("call GameContainer.ClaimLose");
             WaitFor(() => Shown("GameOverDialog"));
             Assert.Equal(L("youLose"), Scenes.Find<GameOverDialog>().Content.text);
+            // The Bot's own win claim comes back to it and is not refused.
+            Assert.False(Loop.Until(() => DialogContent() == L("claimRefuse"), 6));
         }
 
         [Fact]
