@@ -47,6 +47,9 @@ public class ChatDialog : MonoBehaviour
         // history on reopen.
         if (!gameObject.activeSelf) 
             return;
+        // Only messages of the open chat (the lobby's or this friend's) are drawn here.
+        if (uid != ReceiverUsername.value)
+            return;
 
         if (uid == "*")
         {

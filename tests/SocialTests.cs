@@ -295,6 +295,11 @@ namespace Tests
             Wait(() => bob.LobbyMessages.Contains("ann:hello bob"), bob);
             bob.SendLobbyMessage("hi ann", null);
             Wait(() => Labels("ChatItem/Message").EndsWith("hi ann"), bob);
+            // Bob's private message stays out of the lobby window and waits in his pending row.
+            bob.SendFriendMessage("ann", "psst", null);
+            Wait(() => Net.MessageHistory.ContainsKey("bob"), bob);
+            Assert.DoesNotContain("psst", Labels("ChatItem/Message"));
+            Assert.True(Net.PendingMessage.ContainsKey("bob"));
         }
 
         [Fact]
