@@ -127,7 +127,13 @@ namespace Tests
             Start();
             Do("call Login.LoginClick alice secret");
             WaitFor(() => OnlineAs("alice"));
-            Do("click UserInfoPanel/Avatar");
+            // A game given up against the Bot counts as lost.
+            Do("call Login.OnlineGameClick");
+            WaitFor(Started, 20);
+            Do("call GameContainer.ClaimLose");
+            WaitFor(() => Shown("GameOverDialog"));
+            Do("click QuitBtn", "click Button1", "click UserInfoPanel/Avatar");
+            WaitFor(() => Screen().Contains("TabInfo/Lose: 1"));
             string screen = Screen();
             Assert.Contains("TabInfo/Score: 120", screen);
             Assert.Contains("TabInfo/Win: 0", screen);

@@ -121,6 +121,13 @@ namespace Tests
             get { return NetworkService.GetInstance(); }
         }
 
+        /// <summary>The game scene shows a started match: the pieces are set and the found-opponent dialog is gone.</summary>
+        protected static bool Started()
+        {
+            Board board = Host.SceneName == "OfflineGame" ? Scenes.Find<Board>() : null;
+            return board != null && board.GetBoardData() != null && At(4, 0) == 'K' && !Scenes.Find<InfomationDialog>().IsShowing();
+        }
+
         /// <summary>Registers a new account from the menu and waits until it is online.</summary>
         protected void Register(string user)
         {

@@ -32,13 +32,6 @@ namespace Tests
             return Scenes.FindActive(name, 1) != null;
         }
 
-        /// <summary>The game scene shows a started match: the pieces are set and the found-opponent dialog is gone.</summary>
-        private static bool Started()
-        {
-            Board board = Host.SceneName == "OfflineGame" ? Scenes.Find<Board>() : null;
-            return board != null && board.GetBoardData() != null && At(4, 0) == 'K' && !Scenes.Find<InfomationDialog>().IsShowing();
-        }
-
         /// <summary>Frames until cond holds, updating every other player's connection.</summary>
         private static void Wait(Func<bool> cond, params NetworkService[] others)
         {
@@ -331,17 +324,22 @@ namespace Tests
         }
 
         [Fact]
-        public void J24_LeaderboardListsTheAccounts()
+        public void J24_LeaderboardRanksTheAccountsByTheirGames()
         {
             foreach (string name in new[] { "bob", "cat" })
             {
                 PlayFabClientAPI.RegisterPlayFabUser(new RegisterPlayFabUserRequest { Username = name, Password = "secret", Email = name + "@example.com" }, null, null);
             }
-            Register("ann");
-            Do("click LeaderboardBtn");
-            WaitFor(() => Labels("LeaderboardItem/Name") == "ann bob cat");
+            // Ann gives up and bob takes the win.
+            NetworkService bob = RoomMatch("ann", "bob");
+            bob.OnClaim = (uid, type) => bob.Claim(uid == "ann" ? 1 : 0, null);
+            Do("call GameContainer.ClaimLose");
+            Wait(() => Shown("GameOverDialog"), bob);
+            Do("click QuitBtn", "click Button1", "click LeaderboardBtn");
+            WaitFor(() => Labels("LeaderboardItem/Name") == "bob ann cat");
+            Assert.Equal("10 0 0", Labels("LeaderboardItem/Score"));
             Do("click YourPositionBtn");
-            WaitFor(() => Labels("LeaderboardItem/Name") == "ann bob cat ann bob cat");
+            WaitFor(() => Labels("LeaderboardItem/Name") == "bob ann cat bob ann cat");
         }
 
         [Fact]

@@ -1,15 +1,18 @@
 // Stand-in for the Pomelo game server: gate and connector in one, speaking the Pomelo wire format
 // on 127.0.0.1. Everything is kept in memory; moves are judged with the game's own engine, one per
 // match. One lock guards all state; pushes made while handling a request go out after its response.
+// Finished games are counted in the PlayFab stand-in's account store in the working directory.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading;
 using CSharpCChessEngine;
+using PlayFab;
 using Pomelo.DotNetClient;
 
 namespace GameServer
@@ -706,6 +709,32 @@ namespace GameServer
                 ["code"] = 200, ["draw"] = winner < 0 ? 1 : 0,
                 ["win"] = winner < 0 ? string.Empty : m.Uids[winner],
                 ["lose"] = winner < 0 ? string.Empty : m.Uids[1 - winner]
+            });
+            Record(m.Uids, winner);
+        }
+
+        /// <summary>
+        /// Counts the result in the players' statistics in the PlayFab stand-in's account store
+        /// (its file in this working directory): a win, a lose or a draw each, and 10 points for the
+        /// winner. A player with no account there (a Bot) is skipped.
+        /// </summary>
+        private static void Record(string[] uids, int winner)
+        {
+            AccountStore.Change(text =>
+            {
+                JsonArray accounts = text.Length > 0 ? JsonNode.Parse(text).AsArray() : new JsonArray();
+                foreach (JsonNode account in accounts)
+                {
+                    int side = Array.IndexOf(uids, (string)account["Username"]);
+                    if (side >= 0)
+                    {
+                        JsonObject stats = account["Statistics"].AsObject();
+                        string name = winner < 0 ? "draw" : side == winner ? "win" : "lose";
+                        stats[name] = (int)stats[name] + 1;
+                        stats["score"] = (int)stats["score"] + (side == winner ? 10 : 0);
+                    }
+                }
+                return accounts.ToJsonString(new JsonSerializerOptions { WriteIndented = true });
             });
         }
 

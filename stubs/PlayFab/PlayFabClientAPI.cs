@@ -1,10 +1,9 @@
 // Stand-in for the PlayFab client API (PlayFab.PlayFabClientAPI): accounts are kept in
-// PlayFabAccounts.json in the current working directory, read before and written after each
-// change. Every call answers through its callbacks before it returns; an error goes to the
-// error callback, else to PlayFabSettings.GlobalErrorHandler, else nowhere.
+// PlayFabAccounts.json in the current working directory (AccountStore), read, changed and written
+// in one step under its lock. Every call answers through its callbacks before it returns; an error
+// goes to the error callback, else to PlayFabSettings.GlobalErrorHandler, else nowhere.
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Text.Json;
 using PlayFab.ClientModels;
@@ -13,8 +12,6 @@ namespace PlayFab
 {
     public static class PlayFabClientAPI
     {
-        private const string FileName = "PlayFabAccounts.json";
-
         /// <summary>The PlayFabId of the logged-in account (process-wide), or null.</summary>
         private static string loggedIn;
 
@@ -275,20 +272,20 @@ namespace PlayFab
 
         private static void Call<T>(bool needLogin, bool writes, Func<List<Account>, Account, T> body, Action<T> resultCallback, ErrorCallback errorCallback)
         {
-            T result;
+            T result = default(T);
             try
             {
-                List<Account> accounts = Load();
-                Account me = accounts.Find(a => a.PlayFabId == loggedIn);
-                if (needLogin && me == null)
+                AccountStore.Change(text =>
                 {
-                    throw new Failure(PlayFabErrorCode.NotAuthenticated, "Not logged in");
-                }
-                result = body(accounts, me);
-                if (writes)
-                {
-                    File.WriteAllText(FileName, JsonSerializer.Serialize(accounts, new JsonSerializerOptions { WriteIndented = true }));
-                }
+                    List<Account> accounts = text.Length > 0 ? JsonSerializer.Deserialize<List<Account>>(text) : new List<Account>();
+                    Account me = accounts.Find(a => a.PlayFabId == loggedIn);
+                    if (needLogin && me == null)
+                    {
+                        throw new Failure(PlayFabErrorCode.NotAuthenticated, "Not logged in");
+                    }
+                    result = body(accounts, me);
+                    return writes ? JsonSerializer.Serialize(accounts, new JsonSerializerOptions { WriteIndented = true }) : null;
+                });
             }
             catch (Failure f)
             {
@@ -307,11 +304,6 @@ namespace PlayFab
             {
                 resultCallback(result);
             }
-        }
-
-        private static List<Account> Load()
-        {
-            return File.Exists(FileName) ? JsonSerializer.Deserialize<List<Account>>(File.ReadAllText(FileName)) : new List<Account>();
         }
 
         private class Failure : Exception
