@@ -208,13 +208,19 @@ namespace Example
             return args;
         }
 
-        // click <name> [n]: OnClick on the n-th shown object of that name.
+        // click <name> [n]: OnClick on the n-th shown object of that name, unless its lock covers it.
         private static void Click(string name, int n, TextWriter output)
         {
             GameObject go = Scenes.FindActive(name, n);
             if (go == null)
             {
                 output.WriteLine("No shown object named " + name + (n > 1 ? " (" + n + ")" : string.Empty));
+                return;
+            }
+            BoardPieceLock boardLock = go.GetComponent<BoardPieceLock>();
+            if (boardLock != null && boardLock.IsLock())
+            {
+                output.WriteLine("The lock covers " + name);
                 return;
             }
             go.SendMessage("OnClick");

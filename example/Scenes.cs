@@ -242,6 +242,10 @@ namespace Example
             pref.Piece1 = Toggle("Piece1", prefGo, 6, () => pref.OnTogglePiece());
             pref.Piece2 = Toggle("Piece2", prefGo, 6, () => pref.OnTogglePiece());
             pref.Piece3 = Toggle("Piece3", prefGo, 6, () => pref.OnTogglePiece());
+            Lock(pref.Board2, 50);
+            Lock(pref.Board3, 100);
+            Lock(pref.Piece2, 50);
+            Lock(pref.Piece3, 100);
             Button("ClosePreferenceBtn", prefGo, pref.Hide);
 
             // Online game: rooms, finding an opponent, matches to watch.
@@ -597,6 +601,16 @@ namespace Example
                 popUp.AvatarRight = profile.Avatar;
             }
             return profile;
+        }
+
+        // A lock over a board or piece-set choice, shown while the player's score is below
+        // unlockScore; the click command does not reach a choice whose lock shows.
+        private static void Lock(UIToggle choice, int unlockScore)
+        {
+            BoardPieceLock boardLock = choice.gameObject.AddComponent<BoardPieceLock>();
+            boardLock.UnlockScore = unlockScore;
+            boardLock.lockBg = Obj("lockBg", choice.gameObject);
+            boardLock.theLock = Obj("theLock", choice.gameObject);
         }
 
         private static ButtonResizer ClaimButton(string name, GameObject parent, string text, EventDelegate.Callback onClick)

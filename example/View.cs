@@ -6,8 +6,8 @@ using Object = UnityEngine.Object;
 
 namespace Example
 {
-    // The screen as text: the scene, the shown labels, the toggles that are on, the shown dialogs
-    // and the board.
+    // The screen as text: the scene, the shown labels, the toggles that are on, the choices whose
+    // lock shows, the shown dialogs and the board.
     public static class View
     {
         private const string RedLetters = "KABRNCP";
@@ -16,6 +16,7 @@ namespace Example
         {
             output.WriteLine("Scene: " + Host.SceneName);
             List<string> toggles = new List<string>();
+            List<string> locks = new List<string>();
             List<string> dialogs = new List<string>();
             foreach (GameObject go in Scenes.All())
             {
@@ -32,6 +33,11 @@ namespace Example
                 if (toggle != null && toggle.value)
                 {
                     toggles.Add(Scenes.PathOf(go));
+                }
+                BoardPieceLock boardLock = go.GetComponent<BoardPieceLock>();
+                if (boardLock != null && boardLock.IsLock())
+                {
+                    locks.Add(Scenes.PathOf(go));
                 }
                 InfomationDialog info = go.GetComponent<InfomationDialog>();
                 if (info != null)
@@ -56,6 +62,10 @@ namespace Example
             if (toggles.Count > 0)
             {
                 output.WriteLine("Toggles on: " + string.Join(", ", toggles));
+            }
+            if (locks.Count > 0)
+            {
+                output.WriteLine("Locked: " + string.Join(", ", locks));
             }
             foreach (string line in dialogs)
             {

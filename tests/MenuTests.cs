@@ -30,19 +30,23 @@ namespace Tests
         [Fact]
         public void J9_PreferencesAreSavedOnHideAndUsedByTheGame()
         {
+            // A score of 50, as the log-in sets it, opens the second board and piece set only.
+            Setting.score = 50;
             Start();
             Do("call Login.PreferenceClick", "click Preference/SoundOff", "click Preference/English",
                 "click Preference/Board3", "click Preference/Piece2");
+            Assert.Contains("Locked: Preference/Board3, Preference/Piece3", Screen());
+            Assert.True(Scenes.Find<Preference>().Board1.value);
             Assert.True(AudioListener.pause);
             Assert.Equal("English", Localization.language);
-            Assert.NotEqual(3, PlayerPrefs.GetInt("BoardID"));
+            Assert.NotEqual(2, PlayerPrefs.GetInt("PieceID"));
             Do("click ClosePreferenceBtn");
-            Assert.Equal(new[] { 0, 0, 3, 2 }, new[] { PlayerPrefs.GetInt("Sound", 1), PlayerPrefs.GetInt("Language", 1),
+            Assert.Equal(new[] { 0, 0, 1, 2 }, new[] { PlayerPrefs.GetInt("Sound", 1), PlayerPrefs.GetInt("Language", 1),
                 PlayerPrefs.GetInt("BoardID"), PlayerPrefs.GetInt("PieceID") });
 
             Do("call Login.OpenNewGameDialog", "click PlayBtn");
             WaitFor(() => TheBoard != null && BoardRows().Contains("K"));
-            Assert.Equal("board3", TheBoard.BoardTexture.mainTexture.name);
+            Assert.Equal("board1", TheBoard.BoardTexture.mainTexture.name);
             foreach (Piece p in TheBoard.GetBoardData().GetBoardPieces())
             {
                 Assert.True(p == null || p.Sprite.atlas.name == "Pieces2");
