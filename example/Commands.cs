@@ -217,8 +217,7 @@ namespace Example
                 output.WriteLine("No shown object named " + name + (n > 1 ? " (" + n + ")" : string.Empty));
                 return;
             }
-            BoardPieceLock boardLock = go.GetComponent<BoardPieceLock>();
-            if (boardLock != null && boardLock.IsLock())
+            if (View.Locked(go))
             {
                 output.WriteLine("The lock covers " + name);
                 return;

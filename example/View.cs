@@ -34,8 +34,7 @@ namespace Example
                 {
                     toggles.Add(Scenes.PathOf(go));
                 }
-                BoardPieceLock boardLock = go.GetComponent<BoardPieceLock>();
-                if (boardLock != null && boardLock.IsLock())
+                if (Locked(go))
                 {
                     locks.Add(Scenes.PathOf(go));
                 }
@@ -72,6 +71,13 @@ namespace Example
                 output.WriteLine(line);
             }
             ShowBoard(output);
+        }
+
+        // A board or piece-set choice whose lock shows; the lock covers it from clicks.
+        internal static bool Locked(GameObject go)
+        {
+            BoardPieceLock boardLock = go.GetComponent<BoardPieceLock>();
+            return boardLock != null && boardLock.IsLock();
         }
 
         // Ten ranks, black's back rank (9) first, in FEN letters; '.' is an empty point.
