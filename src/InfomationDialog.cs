@@ -162,20 +162,22 @@ public class InfomationDialog : MonoBehaviour {
 			
 			gameObject.SetActive(false);
 			
-			if(executeOnHide && onHide != null)
-			{
-				onHide.Invoke();
-			}
+			EventDelegate.Callback hideAction = executeOnHide ? onHide : null;
 			onHide = null;
 			
 			// Buttons go back to the grid as inactive with their handlers removed, so they can be
-			// reused.
+			// reused; the callback runs after that, so it may set up and show the dialog again.
 			for(int i = 0; i < DialogButtons.Count; i++)
 			{
 				DialogButtons[i].gameObject.SetActive(false);
 				DialogButtons[i].button.onClick.Clear();
 			}
 			DialogButtons.Clear();
+			
+			if(hideAction != null)
+			{
+				hideAction.Invoke();
+			}
 		}
 	}
 }

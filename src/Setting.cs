@@ -101,8 +101,9 @@ public class Setting {
 		
 		AuthKey =  Username = SessionTicket = Password = PlayFabId = string.Empty;
 		
-		// Only the stored copy is reset; SolvedMatches in memory keeps its entries.
+		// The stored copy and SolvedMatches in memory are both reset.
 		PlayerPrefs.SetString("Challenge", "{}");
+		SolvedMatches = new JSONClass();
 		PlayerPrefs.SetInt("Avatar", 0);
 		AvatarId = 0;
 

@@ -51,6 +51,12 @@ namespace Tests
             Setting.LoadSetting();
             Assert.Equal(saved, SettingText());
             Assert.Equal(string.Empty, Setting.Username);
+
+            // Clearing the log-in drops the puzzle progress too, so a later save keeps none of it.
+            Setting.ClearLoginData();
+            Setting.SaveSetting();
+            Setting.LoadSetting();
+            Assert.Equal(0, Setting.GetSolvedMatchesLv(3));
         }
 
         [Fact]
@@ -102,6 +108,19 @@ namespace Tests
             Do("click Button1");
             Assert.False(dialog.IsShowing());
             Assert.Equal(1, clicks);
+
+            // A hide callback that shows the next message gets working buttons.
+            dialog.Show();
+            dialog.AddButton("Next", () =>
+            {
+                dialog.SetContent("Second");
+                dialog.AddButton("F", () => clicks += 10);
+                dialog.Show();
+            }, true);
+            Do("click Button1");
+            Assert.Contains("Dialog: T | Second | [Button1] F\n", Screen().Replace("\r", ""));
+            Do("click Button1");
+            Assert.Equal(11, clicks);
         }
 
         [Fact]
