@@ -37,7 +37,8 @@ public class AvatarLoader : MonoBehaviour {
                     Setting.CurrentOppAvatarId = avatarId;
                     SetAvatar(avatarId);
                     List<FriendInfo> friends = ns.GetFriendCache();
-                    int fLength = friends.Count;
+                    // The cache is null until PlayFab has answered; then nobody is tagged.
+                    int fLength = friends == null ? 0 : friends.Count;
                     string strToFind = uid;
                     // Only a cached friend with this username gets tagged, with the avatar number
                     // as sole tag; errors are ignored.
@@ -45,7 +46,7 @@ public class AvatarLoader : MonoBehaviour {
                         if (friends[i].Username == strToFind) {
                             List<string> tags = new List<string>();
                             tags.Add(Setting.CurrentOppAvatarId + "");
-                            PlayFabClientAPI.SetFriendTags(new SetFriendTagsRequest() { FriendPlayFabId = uid, Tags = tags }, null, null);
+                            PlayFabClientAPI.SetFriendTags(new SetFriendTagsRequest() { FriendPlayFabId = friends[i].FriendPlayFabId, Tags = tags }, null, null);
                             break;
                         }
                     }
@@ -64,13 +65,13 @@ public class AvatarLoader : MonoBehaviour {
                     Setting.CurrentOppAvatarId = avatarId;
                     SetAvatar(avatarId);
                     List<FriendInfo> friends = ns.GetFriendCache();
-                    int fLength = friends.Count;
+                    int fLength = friends == null ? 0 : friends.Count;
                     string strToFind = ns.oppName;
                     for (int i = 0; i < fLength; i++) {
                         if (friends[i].Username == strToFind) {
                             List<string> tags = new List<string>();
                             tags.Add(Setting.CurrentOppAvatarId + "");
-                            PlayFabClientAPI.SetFriendTags(new SetFriendTagsRequest() { FriendPlayFabId = ns.oppName, Tags = tags }, null, null);
+                            PlayFabClientAPI.SetFriendTags(new SetFriendTagsRequest() { FriendPlayFabId = friends[i].FriendPlayFabId, Tags = tags }, null, null);
                             break;
                         }
                     }

@@ -27,7 +27,7 @@ public class FriendList : MonoBehaviour {
 	/// </summary>
 	void OnFriendMessage(string uid, string msg)
 	{
-		if(gameObject.activeSelf)
+		if(gameObject.activeInHierarchy)
 		{
 			OpenChatDialog(uid);
 		}

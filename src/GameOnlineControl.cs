@@ -171,6 +171,7 @@ public class GameOnlineControl : MonoBehaviour
 		tex.Apply();
 
 		byte[] screenshot = tex.EncodeToPNG();
+		Destroy(tex);
 
 		WWWForm wwwForm = new WWWForm();
 		// Time.time gives each upload a different file name within a session.
@@ -239,8 +240,8 @@ public class GameOnlineControl : MonoBehaviour
 	void postPicCallback(FBResult result)
 	{
 		BusyDialog.Hide();
-		// Any non-null result counts as success; the result's contents are not checked.
-		if (result != null)
+		// A result without an error counts as success.
+		if (result != null && string.IsNullOrEmpty(result.Error))
 		{
 			InfoDialog.Hide();
 			InfoDialog.SetTitle(Localization.Get("info"));
@@ -340,6 +341,11 @@ public class GameOnlineControl : MonoBehaviour
 		{
 			NetworkService service = NetworkService.GetInstance();
 			List<PlayFab.ClientModels.FriendInfo> friendCache = service.GetFriendCache();
+			// Until PlayFab has answered there is no cache; the next turn tests again.
+			if (friendCache == null)
+			{
+				return;
+			}
 			int len = friendCache.Count;
 			if (Setting.IsViewer)
 			{

@@ -14,8 +14,8 @@ public class Leaderboard : MonoBehaviour
 	public UIScrollView YourPositionScrollView;
 
 	/// <summary>
-	/// Blocks a second request while one is in flight; cleared only in the success callbacks, and
-	/// the error callback is null, so a failed request leaves it set.
+	/// Blocks a second request while one is in flight; cleared in the success callbacks and in
+	/// OnLeaderboardError.
 	/// </summary>
 	private bool busy = false;
 
@@ -82,7 +82,7 @@ public class Leaderboard : MonoBehaviour
 			MaxResultsCount = 20
 		};
 
-		PlayFab.PlayFabClientAPI.GetLeaderboard(request, GetLeaderboardCallback, null);
+		PlayFab.PlayFabClientAPI.GetLeaderboard(request, GetLeaderboardCallback, OnLeaderboardError);
 	}
 
 	void GetPlayerScoresData()
@@ -96,7 +96,7 @@ public class Leaderboard : MonoBehaviour
 			MaxResultsCount = 20 
 		};
 
-		PlayFab.PlayFabClientAPI.GetLeaderboardAroundCurrentUser(request, GetLeaderboardAroundCurrentPlayerCallback, null);
+		PlayFab.PlayFabClientAPI.GetLeaderboardAroundCurrentUser(request, GetLeaderboardAroundCurrentPlayerCallback, OnLeaderboardError);
 	}
 
 	public void Reposition()
@@ -106,6 +106,19 @@ public class Leaderboard : MonoBehaviour
 
 		YourPositionGrid.Reposition ();
 		YourPositionScrollView.ResetPosition ();
+	}
+
+	/// <summary>
+	/// A failed request lets the tabs ask again; the error goes on to the global handler, as it
+	/// does for a request without an error callback.
+	/// </summary>
+	private void OnLeaderboardError(PlayFab.PlayFabError error)
+	{
+		busy = false;
+		if (PlayFab.PlayFabSettings.GlobalErrorHandler != null)
+		{
+			PlayFab.PlayFabSettings.GlobalErrorHandler(error);
+		}
 	}
 
 	private void GetLeaderboardCallback(PlayFab.ClientModels.GetLeaderboardResult result)

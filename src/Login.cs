@@ -559,12 +559,12 @@ public class Login: MonoBehaviour
 		FB.API ("/me?fields=id,first_name,email,friends.limit(100).fields(first_name,id),permissions", HttpMethod.GET, (FBResult result) => {
 			var dict = Json.Deserialize (result.Text) as Dictionary<string, object>;
 			object obj = 0;
-			if (dict.TryGetValue ("email", out obj)) {
+			if (dict != null && dict.TryGetValue ("email", out obj)) {
 				
 				String email = obj.ToString ();
 				Setting.Username = email.Substring (0, email.IndexOf ("@"));
 				
-			} else if (dict.TryGetValue ("first_name", out obj)) {
+			} else if (dict != null && dict.TryGetValue ("first_name", out obj)) {
 				
 				String firstName = obj.ToString ();
 				Setting.Username = firstName + FB.UserId.Substring (FB.UserId.Length > 5 ? FB.UserId.Length - 5 : 0);

@@ -26,7 +26,7 @@ public class OnlineControl : MonoBehaviour
     /// </summary>
     private bool online = true;
     private static bool FbInited = false;
-    public static readonly System.DateTime publishDate = System.DateTime.Parse("5-Apr-2016");
+    public static readonly System.DateTime publishDate = System.DateTime.Parse("5-Apr-2016", System.Globalization.CultureInfo.InvariantCulture);
 
     /// <summary>
     /// Facebook init is only started here; FbInited turns true later, in InitCallback or on the

@@ -91,9 +91,9 @@ public class OnlineGameDialog : MonoBehaviour
 		{
 			var responseObject = Json.Deserialize(result.Text) as Dictionary<string, object>;
 			object obj = 0;
-			// A cancelled response shows nothing; an info dialog appears only when the response
-			// carries a request entry.
-			if (responseObject.TryGetValue ("cancelled", out obj))
+			// A cancelled or unreadable response shows nothing; an info dialog appears only when the
+			// response carries a request entry.
+			if (responseObject == null || responseObject.TryGetValue ("cancelled", out obj))
 			{
 				return;
 			}

@@ -45,19 +45,23 @@ namespace Tests
             }, 20);
         }
 
+        private NetworkService RoomMatch(string user, string opponent)
+        {
+            Register(user);
+            return RoomMatch(user, Other(opponent));
+        }
+
         /// <summary>
         /// The game creates a room from the online panel; the other player joins it by the shown id
         /// and is ready. The game (red) is in its game scene when the match has started.
         /// </summary>
-        private NetworkService RoomMatch(string user, string opponent)
+        private NetworkService RoomMatch(string user, NetworkService other)
         {
-            Register(user);
             Do("click OnlineGamePanelBtn", "click CreateRoomBtn");
             UILabel rid = Scenes.Find<OnlineGameDialog>().RoomIdLb;
             WaitFor(() => rid.text.Length == 5);
-            NetworkService other = Other(opponent);
             bool started = false;
-            other.OnStartMatch = (fen, red, black) => started = red == user && black == opponent;
+            other.OnStartMatch = (fen, red, black) => started = red == user && black == other.Username;
             other.JoinRoom(rid.text, (err, code) => other.ClientReady());
             Wait(() => started && Started(), other);
             return other;
@@ -255,6 +259,15 @@ namespace Tests
             List<FriendItem> rows = Scenes.All().Where(go => go.activeInHierarchy).Select(go => go.GetComponent<FriendItem>()).Where(f => f != null).ToList();
             Assert.True(rows[0].FightBtn.gameObject.activeSelf && rows[0].InboxBtn.gameObject.activeSelf);
             Assert.False(rows[1].FightBtn.gameObject.activeSelf || rows[1].InboxBtn.gameObject.activeSelf);
+            // A game against a friend keeps the friend's avatar as their tag.
+            bob.SetUserAvatar(3, null);
+            RoomMatch("ann", bob);
+            Wait(() =>
+            {
+                List<string> tags = null;
+                PlayFabClientAPI.GetFriendsList(new GetFriendsListRequest(), r => tags = r.Friends.Single(f => f.Username == "bob").Tags, null);
+                return tags.SequenceEqual(new[] { "3" });
+            }, bob);
         }
 
         [Fact]
@@ -309,6 +322,13 @@ namespace Tests
             Do("call Login.OpenPendingList", "click PendingChatItem 2");
             Assert.Equal("psst", Labels("ChatItem/Message"));
             Assert.Equal(L("lobby"), Labels("PendingChatItem/UsernameLb"));
+            // Bob's row, now hidden, is taken by cat's message: it shows cat and opens cat's chat.
+            NetworkService cat = Other("cat");
+            Do("call ChatDialog.Hide");
+            cat.SendFriendMessage("ann", "meow", null);
+            Wait(() => Labels("PendingChatItem/UsernameLb") == L("lobby") + " cat", bob, cat);
+            Do("click PendingChatItem 2");
+            Assert.Equal("meow", Labels("ChatItem/Message"));
             Start();
             WaitFor(() => Scenes.Find<UserPanel>().MessageCount.text == "1");
         }
@@ -335,7 +355,17 @@ namespace Tests
             bob.OnClaim = (uid, type) => bob.Claim(uid == "ann" ? 1 : 0, null);
             Do("call GameContainer.ClaimLose");
             Wait(() => Shown("GameOverDialog"), bob);
-            Do("click QuitBtn", "click Button1", "click LeaderboardBtn");
+            Do("click QuitBtn", "click Button1");
+            // A failed request (the account service has lost the session) logs the game out; logged
+            // in again, the leaderboard loads.
+            string accounts = File.ReadAllText("PlayFabAccounts.json");
+            File.WriteAllText("PlayFabAccounts.json", "[]");
+            Do("click LeaderboardBtn");
+            WaitFor(() => !Net.IsLogin);
+            File.WriteAllText("PlayFabAccounts.json", accounts);
+            Do("call Login.LoginClick ann secret");
+            WaitFor(() => Net.IsLogin && Scenes.Find<UserPanel>().gameObject.activeInHierarchy);
+            Do("click LeaderboardBtn");
             WaitFor(() => Labels("LeaderboardItem/Name") == "bob ann cat");
             Assert.Equal("10 0 0", Labels("LeaderboardItem/Score"));
             Do("click YourPositionBtn");

@@ -15,15 +15,19 @@ namespace Facebook
     }
 }
 
-/// <summary>The answer of a Facebook call: JSON text.</summary>
+/// <summary>The answer of a Facebook call: JSON text, and on failure its error.</summary>
 public class FBResult
 {
-    internal FBResult(string text)
+    internal FBResult(string text, string error = null)
     {
         Text = text;
+        Error = error;
     }
 
     public string Text { get; private set; }
+
+    /// <summary>What went wrong, or null.</summary>
+    public string Error { get; private set; }
 }
 
 public static class FB
@@ -84,10 +88,10 @@ public static class FB
     /// <summary>"/me..." or "me?..." answers the user; POST "me/photos" with a form answers a new id.</summary>
     public static void API(string query, Facebook.HttpMethod method, Action<FBResult> callback, WWWForm form = null)
     {
-        string text;
+        string text, error = null;
         if (!IsLoggedIn)
         {
-            text = Error("not logged in");
+            text = Error(error = "not logged in");
         }
         else if (query.TrimStart('/').StartsWith("me/photos") && method == Facebook.HttpMethod.POST && form != null)
         {
@@ -99,21 +103,22 @@ public static class FB
         }
         else
         {
-            text = Error("unsupported query");
+            text = Error(error = "unsupported query");
         }
         if (callback != null)
         {
-            callback(new FBResult(text));
+            callback(new FBResult(text, error));
         }
     }
 
     /// <summary>Answers a new request id and no recipients.</summary>
     public static void AppRequest(string message, string data, string title, Action<FBResult> callback)
     {
-        string text = IsLoggedIn ? Json(new Dictionary<string, object> { { "request", NewId() }, { "to", new string[0] } }) : Error("not logged in");
+        string error = IsLoggedIn ? null : "not logged in";
+        string text = IsLoggedIn ? Json(new Dictionary<string, object> { { "request", NewId() }, { "to", new string[0] } }) : Error(error);
         if (callback != null)
         {
-            callback(new FBResult(text));
+            callback(new FBResult(text, error));
         }
     }
 

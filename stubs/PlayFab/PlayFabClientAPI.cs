@@ -138,6 +138,7 @@ namespace PlayFab
                     Account a = accounts.Find(x => x.PlayFabId == f.PlayFabId);
                     friends.Add(new FriendInfo
                     {
+                        FriendPlayFabId = f.PlayFabId,
                         Username = a == null ? null : a.Username,
                         Tags = new List<string>(f.Tags)
                     });

@@ -113,6 +113,7 @@ namespace PlayFab.ClientModels
 
     public class FriendInfo
     {
+        public string FriendPlayFabId { get; set; }
         public string Username { get; set; }
         public List<string> Tags { get; set; }
     }
