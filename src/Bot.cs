@@ -216,7 +216,12 @@ public class Bot : IEngineCallBack
                             ns.LoginAsBot(Username, Password, delegate (bool err3, string msg2)
                             {
                                 log(msg2);
-                                next();
+                                // A failed bot log-in ends the bot.
+                                running = !err3;
+                                if (!err3)
+                                {
+                                    next();
+                                }
                             });
                         } else
                         {
@@ -480,7 +485,7 @@ public class Bot : IEngineCallBack
                     return;
                 }
                 // The server also pushes this player's own moves. Those are not replayed on the
-                // engine, but they still reset the move timer and advance moveNum.
+                // engine and were counted in moveNum when sent, but they still reset the move timer.
                 if (!uid.Equals(ns.Username))
                 {
                     log("Got move " + move);
@@ -495,9 +500,9 @@ public class Bot : IEngineCallBack
                         // replaced from the server FEN instead.
                         SyncFenWithServer();
                     }
+                    moveNum++;
                 }
                 turnCount = 0;
-                moveNum++;
             }, random.Next(15,30) / 10f));
             
         };
@@ -594,6 +599,9 @@ public class Bot : IEngineCallBack
     private void DoReady()
     {
         ns.ClientReady();
+        // Each ready handshake counts its own asks.
+        readyCount = 0;
+        readyAskCount = 0;
         waitForOppReady = true;
         log("Ready sent");
     }
@@ -618,7 +626,7 @@ public class Bot : IEngineCallBack
                 engine.setGameMode(2);
                 // The engine is switched to mode 2 while loading, the same order as at match
                 // start.
-                engine.loadGame(data["fen"].ToString());
+                engine.loadGame((string)data["fen"]);
                 engine.setGameMode(GameMode);
                 gameOver = data ["gameOver"].AsBool;
             }

@@ -1,3 +1,4 @@
+using System;
 using CSharpCChessEngine;
 using Example;
 using Xunit;
@@ -86,20 +87,28 @@ namespace Tests
             WaitFor(() => !BoardRows().StartsWith(BlackStart));
         }
 
+        /// <summary>Frames for up to that many seconds, updating the other connection; true as soon as left() holds.</summary>
+        private static bool LeftWithin(NetworkService other, Func<bool> left, float seconds)
+        {
+            return Loop.Until(() =>
+            {
+                other.Update();
+                return left();
+            }, seconds);
+        }
+
         [Fact]
-        public void J28_TheBotPlaysALegalMove()
+        public void J28_TheBotPlaysALegalMoveAndWaitsForEachReady()
         {
             new Bot();
             NetworkService carol = Other("carol");
             string fen = null, bot = null;
-            int opening = 19 + 22 * 256, reply = -1;
-            carol.OnFoundOpponent = (uid1, uid2, rto, mto) =>
-            {
-                bot = uid1 == "carol" ? uid2 : uid1;
-                carol.ClientReady();
-            };
+            int opening = 19 + 22 * 256, reply = -1, starts = 0;
+            bool left = false, over = false;
+            carol.OnFoundOpponent = (uid1, uid2, rto, mto) => bot = uid1 == "carol" ? uid2 : uid1;
             carol.OnStartMatch = (start, red, black) =>
             {
+                starts++;
                 fen = start;
                 if (red == "carol")
                 {
@@ -113,7 +122,17 @@ namespace Tests
                     reply = move;
                 }
             };
+            carol.OnLeaveMatch = uid => left = true;
+            carol.OnGameOver = (draw, win, lose) =>
+            {
+                over = true;
+                carol.ReMatch(null);
+            };
             carol.FindOpponent(null);
+            WaitFor(() => bot != null, carol);
+            // Carol gets ready late, after the Bot has asked her twice (every 10 s).
+            Assert.False(LeftWithin(carol, () => left, 27));
+            carol.ClientReady();
             WaitFor(() => reply >= 0, carol, 30);
 
             IEngineApi engine = new EngineApi();
@@ -126,6 +145,14 @@ namespace Tests
             }
             Assert.True(engine.isValidMove(reply));
             engine.dispose();
+
+            // Carol gives up and asks for a rematch, late to get ready again: the Bot counts its
+            // asks anew and still waits for her.
+            carol.Claim(3, null);
+            WaitFor(() => over, carol, 20);
+            Assert.False(LeftWithin(carol, () => left, 22));
+            carol.ClientReady();
+            WaitFor(() => starts == 2, carol);
         }
     }
 

@@ -1,7 +1,7 @@
 // Replacement for the SimpleJSON library: a small JSON tree (JSON.Parse, JSONNode, JSONClass,
 // JSONArray, JSONData) with only what the game's files use. An absent key or index reads as a
 // "missing" node that compares equal to null, whose string is null and whose AsInt/AsBool are
-// 0/false. ToString() gives JSON text, except on a string leaf, which gives the string itself.
+// 0/false. ToString() gives JSON text.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -357,11 +357,6 @@ namespace SimpleJSON
         internal override bool IsNull
         {
             get { return kind == Kind.Null; }
-        }
-
-        public override string ToString()
-        {
-            return kind == Kind.String ? value : base.ToString();
         }
 
         internal override void Write(StringBuilder sb)
