@@ -749,6 +749,7 @@ public class Board : MonoBehaviour, IEngineCallBack {
       // forceSetBoard is set by a server resync; fast animation is forced only for this rebuild
       // and the user's setting is put back right after.
       if (forceSetBoard) {
+        forceSetBoard = false;
         bool fastAni = Setting.FastPieceAnimation;
         Setting.FastPieceAnimation = true;
         boardData.SetBoard(board);

@@ -69,6 +69,7 @@ public class BoardData
 
 		cellWidth = width / (NUMBER_OF_COLUMN - 1);
 		cellHeight = height / (NUMBER_OF_ROW - 1);
+		maxAnimationLength = cellHeight * 2.5f;
 	
 		piecePool.UpdateSize(ratio);
 	}
@@ -286,6 +287,8 @@ public class BoardData
 
 				go.GetComponent<PieceDragAndDrop>().Init();
 				tp = go.GetComponent<Piece>();
+				tp.SetPieceType(Piece.FromEngineType(type));
+				tp.Index = fid;
 			}
 			
 			tween.SetOnFinished(delegate

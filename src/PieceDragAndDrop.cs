@@ -79,27 +79,27 @@ public class PieceDragAndDrop : UIDragDropItem
 	}
 	
 	/// <summary>
-	/// Every surface leads to PieceRelease; the board decides what the drop means. A cancelled drag
-	/// never raised the count, so it is not lowered.
+	/// Every surface, and no surface, leads to PieceRelease; the board decides what the drop means.
+	/// A cancelled drag never raised the count, so it is not lowered.
 	/// </summary>
 	override protected void OnDragDropRelease(GameObject surface)
 	{
-		if(surface != null && !cancel)
+		if(!cancel)
 		{
 			bool released = false;
-			if(surface.tag == "MovePoint")
+			if(surface != null && surface.tag == "MovePoint")
 			{
 				released = true;
 				board.PieceRelease(piece);
 			} 
 			
-			if(!released && surface.tag == "Board")
+			if(!released && surface != null && surface.tag == "Board")
 			{
 				released = true;
 				board.PieceRelease(piece);
 			} 
 			
-			if(!released && surface.tag == "Piece")
+			if(!released && surface != null && surface.tag == "Piece")
 			{
 				released = true;
 				board.PieceRelease(piece);

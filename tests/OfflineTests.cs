@@ -94,6 +94,16 @@ namespace Tests
             Assert.Equal(StartRows, BoardRows());
             PlayAgainstComputer(1, 2, 4, 2);
             Assert.Equal('C', At(4, 2));
+            // A drag dropped where no surface is hit is refused, and the next drag still works.
+            WaitFor(() =>
+            {
+                Do("tap 2 3");
+                return PointShown(2, 4);
+            });
+            GameObject pawn = TheBoard.GetBoardData().GetBoardPieces()[3 * 9 + 2].gameObject;
+            pawn.SendMessage("OnDragStart");
+            pawn.SendMessage("OnDrag", new Vector2(0, 180));
+            pawn.SendMessage("OnDragEnd");
             PlayAgainstComputer(2, 3, 2, 4, true);
             Assert.Equal('P', At(2, 4));
 
