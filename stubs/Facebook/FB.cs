@@ -88,37 +88,36 @@ public static class FB
     /// <summary>"/me..." or "me?..." answers the user; POST "me/photos" with a form answers a new id.</summary>
     public static void API(string query, Facebook.HttpMethod method, Action<FBResult> callback, WWWForm form = null)
     {
-        string text, error = null;
+        FBResult result;
         if (!IsLoggedIn)
         {
-            text = Error(error = "not logged in");
+            result = Error("not logged in");
         }
         else if (query.TrimStart('/').StartsWith("me/photos") && method == Facebook.HttpMethod.POST && form != null)
         {
-            text = Json(new Dictionary<string, object> { { "id", NewId() } });
+            result = new FBResult(Json(new Dictionary<string, object> { { "id", NewId() } }));
         }
         else if (query.StartsWith("/me") || query.StartsWith("me?"))
         {
-            text = Json(new Dictionary<string, object> { { "id", StandInId }, { "first_name", StandInFirstName }, { "email", StandInEmail } });
+            result = new FBResult(Json(new Dictionary<string, object> { { "id", StandInId }, { "first_name", StandInFirstName }, { "email", StandInEmail } }));
         }
         else
         {
-            text = Error(error = "unsupported query");
+            result = Error("unsupported query");
         }
         if (callback != null)
         {
-            callback(new FBResult(text, error));
+            callback(result);
         }
     }
 
     /// <summary>Answers a new request id and no recipients.</summary>
     public static void AppRequest(string message, string data, string title, Action<FBResult> callback)
     {
-        string error = IsLoggedIn ? null : "not logged in";
-        string text = IsLoggedIn ? Json(new Dictionary<string, object> { { "request", NewId() }, { "to", new string[0] } }) : Error(error);
+        FBResult result = IsLoggedIn ? new FBResult(Json(new Dictionary<string, object> { { "request", NewId() }, { "to", new string[0] } })) : Error("not logged in");
         if (callback != null)
         {
-            callback(new FBResult(text, error));
+            callback(result);
         }
     }
 
@@ -127,9 +126,10 @@ public static class FB
         return (nextId++).ToString();
     }
 
-    private static string Error(string message)
+    /// <summary>A failed answer: the message is both its error and, as JSON, its text.</summary>
+    private static FBResult Error(string message)
     {
-        return Json(new Dictionary<string, object> { { "error", message } });
+        return new FBResult(Json(new Dictionary<string, object> { { "error", message } }), message);
     }
 
     private static string Json(Dictionary<string, object> value)
