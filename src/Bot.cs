@@ -104,7 +104,7 @@ public class Bot : IEngineCallBack
                             // Bumping matchId voids every delayed task still queued for this
                             // match.
                             matchId++;
-                            ns.LeaveMatch(delegate(bool err3, string msg3) {
+                            ns.LeaveMatch(delegate(bool err, string msg) {
                                 readyAskCount = 0;
                                 JoinLobby();
                             });
@@ -165,7 +165,7 @@ public class Bot : IEngineCallBack
 			// Only a move made while the engine reports the human side to move is forwarded. A
 			// null lastMove means nothing has been played yet.
 			if (engine.isHumanToMove () && lastMove != null) {
-				int move = (int)lastMove.getMove ();
+				int move = lastMove.getMove ();
 				MakeMove(move);
 			}
         }
@@ -395,11 +395,11 @@ public class Bot : IEngineCallBack
                 gameOver = true;
                 onlinePlayerLeft = true;
                 matchId++;
-                ns.LeaveMatch(delegate (bool err3, string msg3)
+                ns.LeaveMatch(delegate (bool err, string msg)
                 {
                     JoinLobby();
                 });
-            }, 2 + 1.6f));
+            }, 3.6f));
         };
 
         // Match Start!
@@ -413,7 +413,7 @@ public class Bot : IEngineCallBack
                 // The FEN is loaded while in mode 2, then the mode is switched to the side this
                 // player plays: 1 for red, 0 otherwise.
                 engine.setLv(0);
-                engine.setGameMode(2); // PVE human to move
+                engine.setGameMode(2); // two players: the engine makes no move
                 engine.loadGame(fen);
                 engine.setGameMode(GameMode);
 
@@ -434,7 +434,7 @@ public class Bot : IEngineCallBack
             gameOver = true;
             onlinePlayerLeft = true;
             matchId++;
-            ns.LeaveMatch(delegate (bool err3, string msg3)
+            ns.LeaveMatch(delegate (bool err, string msg)
             {
                 JoinLobby();
             });
@@ -446,7 +446,7 @@ public class Bot : IEngineCallBack
             log("Other player is not make move "+engine.getFen());
             // Stop the match since the other is not responding
             matchId++;
-            ns.LeaveMatch(delegate (bool err3, string msg3)
+            ns.LeaveMatch(delegate (bool err, string msg)
             {
                 JoinLobby();
             });
@@ -466,7 +466,7 @@ public class Bot : IEngineCallBack
             gameOver = true;
             onlinePlayerLeft = true;
             matchId++;
-            ns.LeaveMatch(delegate (bool err3, string msg3)
+            ns.LeaveMatch(delegate (bool err, string msg)
             {
                 JoinLobby();
             });
@@ -563,7 +563,7 @@ public class Bot : IEngineCallBack
                 // A type 1 claim is granted with ClaimLose only after more than 80 moves, and a
                 // type 2 draw only after more than 50. A type 3 claim is always answered with
                 // ClaimWin.
-                if (type == 1)
+                if (type == EngineConstant.CLAIM_WIN)
                 {
                     if (moveNum > 80)
                     {
@@ -572,11 +572,11 @@ public class Bot : IEngineCallBack
                         ns.RefuseClaim();
                     }
                 }
-                else if (type == 3)
+                else if (type == EngineConstant.CLAIM_LOSE)
                 {
                     ClaimWin();
                 }
-                else if (type == 2)
+                else if (type == EngineConstant.CLAIM_DRAW)
                 {
                     if (moveNum > 50)
                     {
@@ -605,8 +605,6 @@ public class Bot : IEngineCallBack
         waitForOppReady = true;
         log("Ready sent");
     }
-
-    private static event Action<string, string> kk;
 
     private void SyncFenWithServer() {
         ns.GetFEN (delegate (bool err, JSONNode data) {
@@ -656,7 +654,7 @@ public class Bot : IEngineCallBack
         if (onlinePlayerLeft)
         {
             log("Player left");
-            ns.LeaveMatch(delegate(bool err3, string msg3) {
+            ns.LeaveMatch(delegate(bool err, string msg) {
                 tasks.Add(new Task(delegate ()
                 {
                     JoinLobby();
@@ -690,17 +688,17 @@ public class Bot : IEngineCallBack
 
     private void ClaimWin()
     {
-        ns.Claim(1, null);
+        ns.Claim(EngineConstant.CLAIM_WIN, null);
     }
 
     private void ClaimDraw()
     {
-        ns.Claim(2, null);
+        ns.Claim(EngineConstant.CLAIM_DRAW, null);
     }
 
     private void ClaimLose()
     {
-        ns.Claim(3, null);
+        ns.Claim(EngineConstant.CLAIM_LOSE, null);
     }
 
 }
