@@ -14,7 +14,7 @@ public class Board : MonoBehaviour, IEngineCallBack {
   private const bool USE_BOT = false;
   public const int MIN_MOVE_NUMBER_TO_CLAIM = 16;
 
-  bool BOT_MODE;
+  bool botMode;
 
   public GameOnlineControl OnlineControl;
   public GameContainer GameContainer;
@@ -119,7 +119,7 @@ public class Board : MonoBehaviour, IEngineCallBack {
           Setting.TURN_TIME_OUT = mto / 1000;
           OnlineControl.SetOnline ();
           Setting.IsOnlineGame = true;
-          BOT_MODE = false;
+          botMode = false;
           isOnline = true;
           startMatch = false;
           gameOver = false;
@@ -264,16 +264,16 @@ public class Board : MonoBehaviour, IEngineCallBack {
         engine.newGame();
       }
       JSONArray moves = challenge["moves"].AsArray;
-      int moveToWin = 1;
+      int moveToWin = Setting.LIBRARY_EASY_TURN_TO_WIN;
       switch (Setting.DifficultMode) {
         case 1:
-          moveToWin = 5;
+          moveToWin = Setting.LIBRARY_MEDIUM_TURN_TO_WIN;
           break;
         case 2:
-          moveToWin = 11;
+          moveToWin = Setting.LIBRARY_HARD_TURN_TO_WIN;
           break;
         default:
-          moveToWin = 1;
+          moveToWin = Setting.LIBRARY_EASY_TURN_TO_WIN;
           break;
       }
       numberOfAllowMove = moveToWin;
@@ -535,7 +535,7 @@ public class Board : MonoBehaviour, IEngineCallBack {
       if (!uid.Equals(ns.Username)) {
         if (engine.isValidMove(move)) {
           engine.makeMove(move);
-          if (BOT_MODE) {
+          if (botMode) {
             Debug.Log("request hint");
             StartCoroutine(RequestHintDelay());
           }
@@ -593,13 +593,13 @@ public class Board : MonoBehaviour, IEngineCallBack {
       InfoDialog.AddButton ("Ok", delegate() {
         // Agreeing answers with the opposite claim: a win claim is accepted by claiming a loss and
         // the other way around, a draw claim by a draw.
-        if (type == 1) {
+        if (type == EngineConstant.CLAIM_WIN) {
           ClaimLose ();
         }
-        else if (type == 3) {
+        else if (type == EngineConstant.CLAIM_LOSE) {
           ClaimWin ();
         }
-        else if (type == 2) {
+        else if (type == EngineConstant.CLAIM_DRAW) {
           ClaimDraw ();
         }
         else {
@@ -723,13 +723,8 @@ public class Board : MonoBehaviour, IEngineCallBack {
 
 	public void reportHintMove (int fx, int fy, int tx, int ty) {
 		// Hints become real moves only in bot mode, where the engine plays for this side.
-		if (BOT_MODE && !gameOver) {
-			Move temp = Move.fromMove(
-				fx,
-				fy,
-				tx,
-				ty);
-            MakeMove (temp.getMove ());
+		if (botMode && !gameOver) {
+            MakeMove (Move.fromMove(fx, fy, tx, ty).getMove ());
 		}
 	}
 	
@@ -761,7 +756,7 @@ public class Board : MonoBehaviour, IEngineCallBack {
       gameOver = false;
       startMatch = true;
       SetProfile();
-      if (BOT_MODE && engine.isHumanToMove()) {
+      if (botMode && engine.isHumanToMove()) {
         StartCoroutine(RequestHintDelay());
       }
     }
@@ -909,7 +904,7 @@ public class Board : MonoBehaviour, IEngineCallBack {
       return;
     }
     // A board has 90 squares, so valid indexes run from 0 to 89.
-    if (index < 0 || index >= 90) {
+    if (index < 0 || index >= BoardData.NUMBER_OF_CELL) {
       Debug.Log("Index is out of bound");
       return;
     }
@@ -1151,7 +1146,7 @@ public class Board : MonoBehaviour, IEngineCallBack {
   }
 
   public bool CanDragPiece(Piece p) {
-    if (!isViewer && !BOT_MODE && !engine.isThinking() && engine.isHumanToMove() && !busy) {
+    if (!isViewer && !botMode && !engine.isThinking() && engine.isHumanToMove() && !busy) {
       int gameMode = engine.getGameMode();
       if (gameMode == 2) {
         // In two-player mode whoever is to move may drag that side's pieces.
@@ -1184,24 +1179,24 @@ public class Board : MonoBehaviour, IEngineCallBack {
 
   public void ClaimWin() {
     if (isOnline) {
-      NetworkService.GetInstance().Claim(1, ClaimSendResult);
-      sentClaim = 1;
+      NetworkService.GetInstance().Claim(EngineConstant.CLAIM_WIN, ClaimSendResult);
+      sentClaim = EngineConstant.CLAIM_WIN;
       OnlineControl.SetEnableClaim(false);
     }
   }
 
   public void ClaimDraw() {
     if (isOnline) {
-      NetworkService.GetInstance().Claim(2, ClaimSendResult);
-      sentClaim = 2;
+      NetworkService.GetInstance().Claim(EngineConstant.CLAIM_DRAW, ClaimSendResult);
+      sentClaim = EngineConstant.CLAIM_DRAW;
       OnlineControl.SetEnableClaim(false);
     }
   }
 
   public void ClaimLose() {
     if (isOnline) {
-      NetworkService.GetInstance().Claim(3, ClaimSendResult);
-      sentClaim = 3;
+      NetworkService.GetInstance().Claim(EngineConstant.CLAIM_LOSE, ClaimSendResult);
+      sentClaim = EngineConstant.CLAIM_LOSE;
       OnlineControl.SetEnableClaim(false);
     }
   }

@@ -27,7 +27,7 @@ public class BoardData
 	#region Public methods
 	public BoardData(Transform TopLeft, Transform TopRight, Transform BottomLeft, Transform BottomRight, GameObject piecePrototype)
 	{
-		boardObject = TopLeft.transform.parent.gameObject;
+		boardObject = TopLeft.parent.gameObject;
 
 		Vector3 topLeft = TopLeft.localPosition;
 		x = topLeft.x;
@@ -97,14 +97,12 @@ public class BoardData
 
 	public int GetIndexX(int index)
 	{
-		int indexX = index % NUMBER_OF_COLUMN;
-		return indexX;
+		return index % NUMBER_OF_COLUMN;
 	}
 
 	public int GetIndexY(int index)
 	{
-		int indexY = index / NUMBER_OF_COLUMN;
-		return indexY;
+		return index / NUMBER_OF_COLUMN;
 	}
 
 	public int GetIndex(int indexX, int indexY)
@@ -182,7 +180,7 @@ public class BoardData
 		boardPieces[id].Index = id;
 		
 		go.transform.parent = boardObject.transform;
-		go.gameObject.layer = boardObject.layer;
+		go.layer = boardObject.layer;
 		
 		// Set random start point
 		int randId = Random.Range(0, NUMBER_OF_CELL);
@@ -193,8 +191,8 @@ public class BoardData
 		go.transform.localPosition = GetPositionFromIndex(randId);
 
 		Vector3 pos = GetPositionFromIndex(id);
-		float duration = Setting.FastPieceAnimation ? 0.05f : 0.5f;
-		TweenPosition.Begin(go.gameObject, duration, pos, false).onFinished.Clear();
+		float duration = Setting.FastPieceAnimation ? Setting.FAST_ANIMATION_PIECE_TIME : Setting.ANIMATION_PIECE_TIME;
+		TweenPosition.Begin(go, duration, pos, false).onFinished.Clear();
 		
 		
 		go.transform.localScale = Vector3.one;
@@ -210,7 +208,6 @@ public class BoardData
 		{
 			// Move 1 piece
 			Piece fp = boardPieces[fid];
-			Piece tp = null;
 
 			// Animation
 			Vector3 toPos = GetPositionFromIndex(tid);
@@ -233,7 +230,7 @@ public class BoardData
 					boardPieces[tid] = null;
 				}
 				boardPieces[tid] = fp;
-				boardPieces[fid] = tp;
+				boardPieces[fid] = null;
 				fp.SetPositionIndex(GetPositionFromIndex(tid), tid);
 				fp.UnFloat();
 				
@@ -321,13 +318,13 @@ public class BoardData
 		float dist = Vector3.Distance (currentPos, targetPos);
 		if (dist > maxAnimationLength)
 		{
-			return Setting.FastPieceAnimation ? 0.05f : 0.5f;
+			return Setting.FastPieceAnimation ? Setting.FAST_ANIMATION_PIECE_TIME : Setting.ANIMATION_PIECE_TIME;
 		}
 		else if (Setting.FastPieceAnimation)
 		{
-			return 0.05f;
+			return Setting.FAST_ANIMATION_PIECE_TIME;
 		}
-		return 0.5f * dist / maxAnimationLength;
+		return Setting.ANIMATION_PIECE_TIME * dist / maxAnimationLength;
 	}
 
 	/// <summary>

@@ -12,7 +12,7 @@ public class PiecePool {
 		pools = new List<GameObject>(32);
 		for(int i = 0; i < 32; i++)
 		{
-			GameObject obj = (GameObject) GameObject.Instantiate(piecePrototype);
+			GameObject obj = GameObject.Instantiate(piecePrototype);
 			Free(obj);
 		}
 	}
