@@ -4,6 +4,7 @@ using System.Net.Sockets;
 using System.Threading;
 using Pomelo.DotNetClient;
 using SimpleJSON;
+using CSharpCChessEngine;
 using PlayFab;
 using PlayFab.ClientModels;
 
@@ -347,7 +348,7 @@ public class NetworkService
                     JSONNode msgQuery = new JSONClass();
                     // The gate receives the client protocol version with the entry query.
                     msgQuery.Add("versionCode", 1); //now version is 1
-                    pomelo.request("gate.gateHandler.queryEntry", msgQuery, (dat) =>
+                    pomelo.request("gate.gateHandler.queryEntry", msgQuery, (reply) =>
                     {
                         object cb;
                         // The callback is looked up and removed exactly once, so a repeated reply
@@ -355,14 +356,13 @@ public class NetworkService
                         callbacksMap.TryGetValue(rid, out cb);
                         callbacksMap.Remove(rid);
 
-                        JSONNode jo = dat;
-                        if (GetCode(jo) == 200)
+                        if (GetCode(reply) == 200)
                         {
                             // The gate answers with the connector address. It is stored before
                             // switching, so ConnectToConnector has it and later calls see host
                             // set.
-                            host = JsonHelper.GetString(jo, "host");
-                            port = JsonHelper.GetInt(jo, "port");
+                            host = JsonHelper.GetString(reply, "host");
+                            port = JsonHelper.GetInt(reply, "port");
 
                             if (cb != null)
                             {
@@ -371,7 +371,7 @@ public class NetworkService
                         }
                         else
                         {
-                            int code = JsonHelper.GetInt(jo, "errorCode");
+                            int code = JsonHelper.GetInt(reply, "errorCode");
                             Console.WriteLine("Error code " + code);
 
                             if (cb != null)
@@ -513,7 +513,7 @@ public class NetworkService
             if (OnPing != null)
             {
                 // A missing msg is passed on as an empty string rather than null.
-                OnPing(Convert.ToString(msg ?? string.Empty));
+                OnPing(msg ?? string.Empty);
             }
         });
 
@@ -708,11 +708,11 @@ public class NetworkService
             }
         });
 
-        pomelo.on("onChatLobbyHistory", _data =>
+        pomelo.on("onChatLobbyHistory", data =>
         {
             // Replaces the whole lobby list with the server history. The welcome line is put back
             // first so it stays at index 0.
-            JSONArray history = JsonHelper.GetArray(_data, "history");
+            JSONArray history = JsonHelper.GetArray(data, "history");
 
             LobbyMessages.Clear();
             LobbyMessages.Add("Admin:" + Localization.Get("welcome"));
@@ -720,9 +720,9 @@ public class NetworkService
             int len = history.Count;
             for (int i = 0; i < len; ++i)
             {
-                JSONNode data = history[i];
-                string uid = JsonHelper.GetString(data, "uid");
-                string message = JsonHelper.GetString(data, "message");
+                JSONNode entry = history[i];
+                string uid = JsonHelper.GetString(entry, "uid");
+                string message = JsonHelper.GetString(entry, "message");
                 string messageFormatted = string.Format("{0}:{1}", uid, message);
                 LobbyMessages.Add(messageFormatted);
                 foreach (var cb in OnFriendMessages)
@@ -845,7 +845,7 @@ public class NetworkService
     /// Logs in to the connector with a PlayFab session ticket. It requires ConnectToConnector to
     /// have finished, and otherwise reports an error at once. On success all chat state is reset.
     /// </summary>
-    public void AuthenticateSessionTicket(string Username, String SessionTicket, Action<bool> callback)
+    public void AuthenticateSessionTicket(string username, String sessionTicket, Action<bool> callback)
     {
         if (!connectedToConnector)
         {
@@ -858,22 +858,21 @@ public class NetworkService
 
         JSONNode msg = new JSONClass();
 
-        msg.Add("Username", Username);
-        msg.Add("SessionTicket", SessionTicket);
+        msg.Add("Username", username);
+        msg.Add("SessionTicket", sessionTicket);
         msg.Add("isBot", 0);
 
         // The local name is stored before the reply arrives. It is used to tell this player apart
         // in match and chat data even if the login then fails.
-        this.Username = Username;
+        Username = username;
 
-        pomelo.request("connector.entryHandler.loginPlayFab", msg, d =>
+        pomelo.request("connector.entryHandler.loginPlayFab", msg, data =>
         {
-            JSONNode jo = d;
             object cb;
             callbacksMap.TryGetValue(rid, out cb);
             callbacksMap.Remove(rid);
 
-            if (GetCode(jo) == 200)
+            if (GetCode(data) == 200)
             {
                 IsLogin = true;
                 ClearAllChats();
@@ -1631,13 +1630,13 @@ public class NetworkService
             // The claim number chooses the route: 1 win, 2 draw, 3 lose.
             switch (claim)
             {
-                case 1:
+                case EngineConstant.CLAIM_WIN:
                     path = "matchManager.matchHandler.claimWin";
                     break;
-                case 2:
+                case EngineConstant.CLAIM_DRAW:
                     path = "matchManager.matchHandler.claimDraw";
                     break;
-                case 3:
+                case EngineConstant.CLAIM_LOSE:
                     path = "matchManager.matchHandler.claimLose";
                     break;
                 default:
@@ -1868,7 +1867,7 @@ public class NetworkService
     /// Sends the PlayFab friends to the server and gets back the ones currently online. This user
     /// is left out.
     /// </summary>
-    public void GetFriendListOnline(List<FriendInfo> friendUid, Action<bool, string, JSONArray> callback)
+    public void GetFriendListOnline(List<FriendInfo> friends, Action<bool, string, JSONArray> callback)
     {
         if (pomelo != null)
         {
@@ -1878,15 +1877,15 @@ public class NetworkService
             JSONClass msg = new JSONClass();
             JSONArray arr = new JSONArray();
 
-            foreach (var uid in friendUid)
+            foreach (var friend in friends)
             {
-                if (uid.Username == Username) continue;
-                JSONClass _JSONClass = new JSONClass();
-                _JSONClass.Add("username", uid.Username);
+                if (friend.Username == Username) continue;
+                JSONClass entry = new JSONClass();
+                entry.Add("username", friend.Username);
                 // The first PlayFab tag is sent as the avatar id. Friends with no tags are sent as
                 // "0".
-                _JSONClass.Add("avatarId", uid.Tags != null && uid.Tags.Count > 0 ? uid.Tags[0] : "0");
-                arr.Add(_JSONClass);
+                entry.Add("avatarId", friend.Tags != null && friend.Tags.Count > 0 ? friend.Tags[0] : "0");
+                arr.Add(entry);
             }
 
             msg.Add("friendList", arr);
