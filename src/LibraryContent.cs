@@ -159,9 +159,9 @@ public class LibraryContent : MonoBehaviour {
         var matches = meta["matches"].AsArray;
 
         // Ten matches per page; 25 matches gives ceil(2.5) = 3 pages.
-        maxPage = Mathf.RoundToInt(Mathf.Ceil(size / 10.0f));
-        int start = page * 10;
-        int end = (page + 1) * 10;
+        maxPage = Mathf.RoundToInt(Mathf.Ceil(size / (float)Setting.NUMBER_OF_MATCHES_PER_LIBRARY_PAGE));
+        int start = page * Setting.NUMBER_OF_MATCHES_PER_LIBRARY_PAGE;
+        int end = (page + 1) * Setting.NUMBER_OF_MATCHES_PER_LIBRARY_PAGE;
         // The last page is cut at size; page 2 of 25 covers matches 20 to 24.
         if (end > size) 
             end = size;
@@ -177,11 +177,11 @@ public class LibraryContent : MonoBehaviour {
             var gameState = matches[i]["gameState"].AsInt;
             var moveSize = matches[i]["moveSize"].AsInt;
 
-            var localMatch = Setting.GetSolvedMatchesLv(i);
+            var solvedLv = Setting.GetSolvedMatchesLv(i);
             LibraryItem lib = this.obtainItem(j, i + 1);
             // A gameState of -1 is shown as a red win, anything else as black.
             lib.SetInfo(gameState == -1, moveSize);
-            lib.SetSolveLv(localMatch);
+            lib.SetSolveLv(solvedLv);
             lib.Content = this;
             j++;
         }

@@ -9,19 +9,19 @@ public class LibraryOption : MonoBehaviour {
     public void EasyClick()
     {
         // The shown value per mode is 1, 5 or 11; DifficultMode stores 0, 1 or 2.
-        Info.text = string.Format(Localization.Get("prefInfo"), 1);
+        Info.text = string.Format(Localization.Get("prefInfo"), Setting.LIBRARY_EASY_TURN_TO_WIN);
         Setting.DifficultMode = 0;
     }
 
     public void MediumClick()
     {
-        Info.text = string.Format(Localization.Get("prefInfo"), 5);
+        Info.text = string.Format(Localization.Get("prefInfo"), Setting.LIBRARY_MEDIUM_TURN_TO_WIN);
         Setting.DifficultMode = 1;
     }
 
     public void HardClick()
     {
-        Info.text = string.Format(Localization.Get("prefInfo"), 11);
+        Info.text = string.Format(Localization.Get("prefInfo"), Setting.LIBRARY_HARD_TURN_TO_WIN);
         Setting.DifficultMode = 2;
     }
 

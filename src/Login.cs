@@ -38,7 +38,7 @@ public class Login: MonoBehaviour
 	private bool destroyed = false;
 
 	static DateTime LastMenuAccess=DateTime.Now;
-	static DateTime rateCount = DateTime.Now;
+	static DateTime LastRateAsk = DateTime.Now;
 
 	public void ToggleActive()
 	{
@@ -59,7 +59,7 @@ public class Login: MonoBehaviour
 		AudioListener.pause = !Setting.Sound;
 		AudioListener.volume = Setting.Sound ? 1 : 0;
 
-		PlayFabSettings.TitleId = "YOUR_PLAYFAB_TITLE_ID";
+		PlayFabSettings.TitleId = IdConst.PLAYFAB_ID;
 
 		NetworkService ns = NetworkService.GetInstance ();
 
@@ -130,11 +130,11 @@ public class Login: MonoBehaviour
 		StartApp.StartAppWrapper.loadAd ();
 
 		var now = DateTime.Now;
-		var t = now-rateCount;
+		var t = now-LastRateAsk;
 		if(t.TotalMinutes>30 && Setting.RateAskCount<3)
 		{
 			Setting.RateAskCount++;
-			rateCount = now;
+			LastRateAsk = now;
 			Setting.SaveSetting();
 			InfoDialog.Hide ();
 			InfoDialog.SetTitle (Localization.Get ("notification"));
@@ -627,7 +627,7 @@ public class Login: MonoBehaviour
 		Setting.AvatarId = 0;
 		if (dataRecord != null) {
 			int.TryParse (dataRecord.Value, out Setting.AvatarId);
-			Setting.AvatarId = Mathf.Clamp (Setting.AvatarId, 0, 15);
+			Setting.AvatarId = Mathf.Clamp (Setting.AvatarId, 0, Setting.NUMBER_OF_AVATAR - 1);
 		}
 		UserInfo.SetAvatar (Setting.AvatarId);
 		UserPanel.SetAvatar ();

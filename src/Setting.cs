@@ -64,10 +64,6 @@ public class Setting {
 	public static string PlayFabId = null;
 	public static string AuthKey = null;
 
-	// ---------------------------------------------------------------------------
-	// 1.3. Methods
-	// ---------------------------------------------------------------------------
-
 	public static string GetLanguageName() {
 		switch (Language) {
 			case 0: return LANGUAGE_ENGLISH;
@@ -146,8 +142,7 @@ public class Setting {
 	/// </summary>
 	public static int GetSolvedMatchesLv(int id) {
 		JSONNode n = SolvedMatches[id.ToString()];
-		int ret = (n != null)?n.AsInt:0;
-		return ret;
+		return (n != null)?n.AsInt:0;
 	}
 
 	public static void SetSolvedMatchesLv(int id, int lv) {

@@ -11,10 +11,9 @@ public class StartAppBackPlugin : MonoBehaviour {
 
 	void Update(){
 		if (Input.GetKeyUp(KeyCode.Escape)){
-			string method_name = this.gameObject.name;
 			// The object's name is passed to the plugin, and the app quits when the plugin returns
 			// false.
-			if(!StartApp.StartAppWrapper.onBackPressed(method_name)){
+			if(!StartApp.StartAppWrapper.onBackPressed(gameObject.name)){
 				exit();
 			};
 
