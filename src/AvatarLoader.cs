@@ -13,7 +13,7 @@ public class AvatarLoader : MonoBehaviour {
 
     public int SetAvatar(int id) {
         // Only sprites A0 to A15 are used; callers get the clamped id back.
-        id = Mathf.Clamp(id, 0, 15);
+        id = Mathf.Clamp(id, 0, Setting.NUMBER_OF_AVATAR - 1);
         if (Avatar == null) {
             Avatar = gameObject.GetComponent<UISprite>();
         }
@@ -39,11 +39,10 @@ public class AvatarLoader : MonoBehaviour {
                     List<FriendInfo> friends = ns.GetFriendCache();
                     // The cache is null until PlayFab has answered; then nobody is tagged.
                     int fLength = friends == null ? 0 : friends.Count;
-                    string strToFind = uid;
                     // Only a cached friend with this username gets tagged, with the avatar number
                     // as sole tag; errors are ignored.
                     for (int i = 0; i < fLength; i++) {
-                        if (friends[i].Username == strToFind) {
+                        if (friends[i].Username == uid) {
                             List<string> tags = new List<string>();
                             tags.Add(Setting.CurrentOppAvatarId + "");
                             PlayFabClientAPI.SetFriendTags(new SetFriendTagsRequest() { FriendPlayFabId = friends[i].FriendPlayFabId, Tags = tags }, null, null);
@@ -66,9 +65,8 @@ public class AvatarLoader : MonoBehaviour {
                     SetAvatar(avatarId);
                     List<FriendInfo> friends = ns.GetFriendCache();
                     int fLength = friends == null ? 0 : friends.Count;
-                    string strToFind = ns.oppName;
                     for (int i = 0; i < fLength; i++) {
-                        if (friends[i].Username == strToFind) {
+                        if (friends[i].Username == ns.oppName) {
                             List<string> tags = new List<string>();
                             tags.Add(Setting.CurrentOppAvatarId + "");
                             PlayFabClientAPI.SetFriendTags(new SetFriendTagsRequest() { FriendPlayFabId = friends[i].FriendPlayFabId, Tags = tags }, null, null);

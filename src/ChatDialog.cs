@@ -197,8 +197,7 @@ public class ChatDialog : MonoBehaviour
             cm.gameObject.SetActive(true);
             return cm.gameObject;
         }
-        GameObject obj = NGUITools.AddChild(ChatHistoryTable.gameObject, ChatItemPrefab);
-        return obj;
+        return NGUITools.AddChild(ChatHistoryTable.gameObject, ChatItemPrefab);
     }
 
     public void AddMessageToHistory(string name, string message)

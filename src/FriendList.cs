@@ -154,7 +154,7 @@ public class FriendList : MonoBehaviour {
 			fi.SetAvatar(avatarId);
 			// Positions are numbered from 1.
 			fi.SetPosition(++pos);
-			fi.SetOnline(item["online"].AsInt == 0 ? false : true, ()=>
+			fi.SetOnline(item["online"].AsInt != 0, ()=>
 			             {
 							Debug.Log("Open chat for " + username);
 				           OpenChatDialog(username);

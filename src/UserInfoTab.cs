@@ -18,7 +18,7 @@ public class UserInfoTab : MonoBehaviour
 	public InfoPanel InfoPanel;
 	private int score;
 
-	private List<AvatarListItem> avatarItems = new List<AvatarListItem> (4 * 4);
+	private List<AvatarListItem> avatarItems = new List<AvatarListItem> (Setting.NUMBER_OF_AVATAR);
 
 	public void InitAvatarList()
 	{
@@ -33,7 +33,7 @@ public class UserInfoTab : MonoBehaviour
 			}
 			avatarItems.Clear();
 		}
-		for (var i = 0; i < 4 * 4; i++)
+		for (var i = 0; i < Setting.NUMBER_OF_AVATAR; i++)
 		{
 			GameObject child = NGUITools.AddChild(AvatarsGrid.gameObject, AvatarPrefab);
 			var sp = child.GetComponent<UISprite>();
@@ -78,7 +78,7 @@ public class UserInfoTab : MonoBehaviour
 	public void SetAvatar(int avatarId)
 	{
 		// Ids outside 0 to 15 are clamped, e.g. 20 becomes 15.
-		avatarId = Mathf.Clamp (avatarId, 0, 4 * 4 -1);
+		avatarId = Mathf.Clamp (avatarId, 0, Setting.NUMBER_OF_AVATAR - 1);
 		Avatar.spriteName = "A" + avatarId;
 		Setting.AvatarId = avatarId;
 	}
